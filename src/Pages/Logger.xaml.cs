@@ -31,7 +31,7 @@ namespace ZalneTor.Pages {
             lstRegisters.Add(new Register() { IsCheck = true, Name = "Stabilization", Number = 83, Type = OperandTypes.MB });
             lstRegisters.Add(new Register() { IsCheck = true, Name = "StandBy", Number = 20, Type = OperandTypes.MB });
             lstRegisters.Add(new Register() { IsCheck = true, Name = "Fault", Number = 1000, Type = OperandTypes.MB });
-            if (MainPage.sTypeSystem == "pp") {
+            if (MainPage.sTypeSystem == "PowerPlus") {
                 lstRegisters.Add(new Register() { IsCheck = false, Name = "StepM", Number = 1183, Type = OperandTypes.MI });
                 lstRegisters.Add(new Register() { IsCheck = false, Name = "Power", Number = 1138, Type = OperandTypes.MI });
                 lstRegisters.Add(new Register() { IsCheck = false, Name = "TIP", Number = 1304, Type = OperandTypes.MI });
@@ -156,7 +156,7 @@ namespace ZalneTor.Pages {
                         line++;
                     }
 
-                    if (MainPage.sTypeSystem == "flex") {
+                    if (MainPage.sTypeSystem == "FlexTC") {
                         ws.Cells["C7"].Value = PLCcl.PerformRead(501, OperandTypes.MI);
                         ws.Cells["C8"].Value = PLCcl.PerformRead(502, OperandTypes.MI);
                         ws.Cells["C9"].Value = PLCcl.PerformRead(503, OperandTypes.MI);
@@ -169,7 +169,7 @@ namespace ZalneTor.Pages {
                         ws.Cells[18, 1, 47, 3].Clear();
                     }
                     else {
-                        if (MainPage.sTypeSystem == "max") {
+                        if (MainPage.sTypeSystem == "MaxTC") {
                             ws.Cells["C7"].Value = PLCcl.PerformRead(501, OperandTypes.MI);
                             ws.Cells["C8"].Value = PLCcl.PerformRead(502, OperandTypes.MI);
                             ws.Cells["C9"].Value = PLCcl.PerformRead(503, OperandTypes.MI);

@@ -42,7 +42,7 @@ namespace ZalneTor.Pages
             swCounter = new Stopwatch();            
             dictionaryCriterions = new Dictionary<double, double[]>();
 
-            if (MainPage.sTypeSystem == "flex")
+            if (MainPage.sTypeSystem == "FlexTC")
             {
                 spFlex.Visibility = Visible;
                 dgvDiagnostic.Items.Clear();
@@ -94,7 +94,7 @@ namespace ZalneTor.Pages
             var reachTime = new Stopwatch();
             string r = Empty;
 
-            if (MainPage.sTypeSystem == "flex")
+            if (MainPage.sTypeSystem == "FlexTC")
             {
                 if (isCheckTec)
                 {
@@ -176,7 +176,7 @@ namespace ZalneTor.Pages
             }
             else
             {
-                if (MainPage.sTypeSystem == "max")
+                if (MainPage.sTypeSystem == "MaxTC")
                     FullTest(551, 492, 0);
                 else
                     FullTest(853, 1138, 1259);
@@ -305,7 +305,7 @@ namespace ZalneTor.Pages
 
         public void timerSecondTick(object sender, EventArgs e)
         {
-
+            txtCounter.Text = swCounter.Elapsed.ToString(@"hh\:mm\:ss");
         }
 
         private void checkFullTest_Checked(object sender, RoutedEventArgs e)
@@ -340,7 +340,7 @@ namespace ZalneTor.Pages
                             isCheckSystem = false;
                             isCheckFull = false;
                             btnDiadnostic.Content = "Stop";
-                            if (MainPage.sTypeSystem == "pp")
+                            if (MainPage.sTypeSystem == "PowerPlus")
                             {
                                 logDiagnostic.Columns[10].Header = "Step23";
                                 logDiagnostic.Columns[11].Header = "Step404";
