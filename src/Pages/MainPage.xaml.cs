@@ -24,6 +24,9 @@ namespace ZalneTor.Pages
         public MainPage()
         {
             InitializeComponent();
+            txtIP.Text = sIPSystem;
+            txtPath.Text = sExcelPath;
+            txtSerialSystem.Text = sSNSystem;
 
             cmbRegistrType.Items.Clear();
             cmbRegistrType.Items.Add(OperandTypes.SixteenBitUnsigned);
