@@ -162,7 +162,14 @@ namespace ZalneTor.Pages
             }
             if(isConnected == true)
             {
-                txtGet.Text = PLCcl.PerformRead(Convert.ToUInt16(txtRegistrNumber.Text), (OperandTypes)cmbRegistrType.SelectedItem);
+                try
+                {
+                    txtGet.Text = PLCcl.PerformRead(Convert.ToUInt16(txtRegistrNumber.Text), (OperandTypes)cmbRegistrType.SelectedItem);
+                }
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
+                {
+                    System.Windows.MessageBox.Show("Please set a valid indicator number!!");
+                }
             }
             else
             {
@@ -180,7 +187,14 @@ namespace ZalneTor.Pages
             }
             if(isConnected == true)
             {
-                PLCcl.PerformWrite(Convert.ToUInt16(txtRegistrNumber.Text), (OperandTypes)cmbRegistrType.SelectedItem, txtSet.Text);
+                try
+                {
+                    PLCcl.PerformWrite(Convert.ToUInt16(txtRegistrNumber.Text), (OperandTypes)cmbRegistrType.SelectedItem, txtSet.Text);
+                }
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
+                {
+                    System.Windows.MessageBox.Show("Please set a valid value & indicator number!!");
+                }
             }
             else
             {
