@@ -3,10 +3,6 @@ using Unitronics.ComDriver;
 
 namespace ZalneTor
 {
-    public static class DataModel
-    {
-    }
-
     /// <summary>
     /// A register that the logger reads each second
     /// </summary>

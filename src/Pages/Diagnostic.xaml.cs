@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Unitronics.ComDriver;
-using static ZalneTor.DataModel;
 using static ZalneTor.PLCcl;
 using static ZalneTor.Properties.Resources;
 using static System.Convert;
