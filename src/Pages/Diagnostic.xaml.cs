@@ -47,7 +47,7 @@ namespace ZalneTor.Pages
                 dgvDiagnostic.Items.Clear();
                 dgvDiagnostic.Items.Add(new DiagStep { FromTemperature = "25", ToTemperature = 125, ReachTime = new TimeSpan(), StabTime = new TimeSpan(), TotalTime = new TimeSpan() });
                 dgvDiagnostic.Items.Add(new DiagStep { FromTemperature = "125", ToTemperature = 0, ReachTime = new TimeSpan(), StabTime = new TimeSpan(), TotalTime = new TimeSpan() });
-                dgvDiagnostic.Items.Add(new DiagStep { FromTemperature = "0", ToTemperature = -40, ReachTime = new TimeSpan(), StabTime = new TimeSpan(), TotalTime = new TimeSpan() });;
+                dgvDiagnostic.Items.Add(new DiagStep { FromTemperature = "0", ToTemperature = -40, ReachTime = new TimeSpan(), StabTime = new TimeSpan(), TotalTime = new TimeSpan() });
                 
                 dictionaryCriterions.Clear();
                 dictionaryCriterions.Add(125, new double[] { 87.0, 89.0, 67.0, 78.0, -1, 1 });
@@ -79,73 +79,72 @@ namespace ZalneTor.Pages
 
         public void Stepper()
         {
-            PerformWrite(65, OperandTypes.MI, new object[] { 3 });
-            PerformWrite(313, OperandTypes.MI, new object[] { 30 });
-            PerformWrite(5, OperandTypes.MB, new object[] { 1 });
-            PerformWrite(700, OperandTypes.MB, new object[] { 1 });
-            PerformWrite(59, OperandTypes.MB, new object[] { 1 });
-            PerformWrite(74, OperandTypes.MB, new object[] { 0 });
-            PerformWrite(130, OperandTypes.MB, new object[] { 0 });
-            PerformWrite(131, OperandTypes.MB, new object[] { 0 });
-            PerformWrite(27, OperandTypes.MB, new object[] { 0 });
-            PerformWrite(20, OperandTypes.MB, new object[] { 0 });
+            PerformWrite(65, OperandTypes.MI, 3);
+            PerformWrite(313, OperandTypes.MI, 30);
+            PerformWrite(5, OperandTypes.MB, 1);
+            PerformWrite(700, OperandTypes.MB, 1);
+            PerformWrite(59, OperandTypes.MB, 1);
+            PerformWrite(74, OperandTypes.MB, 0);
+            PerformWrite(130, OperandTypes.MB, 0);
+            PerformWrite(131, OperandTypes.MB, 0);
+            PerformWrite(27, OperandTypes.MB, 0);
+            PerformWrite(20, OperandTypes.MB, 0);
 
             var reachTime = new Stopwatch();
-            string r = Empty;
 
             if (MainPage.sTypeSystem == "FlexTC")
             {
                 if (isCheckTec)
                 {
-                    while (PerformRead(699, OperandTypes.MI) != "25") PerformWrite(699, OperandTypes.MI, new object[] { 250 });
-                    r = Stabilization(10);
-                    r = WaitingForRegister(10, 0, 20);
+                    while (PerformRead(699, OperandTypes.MI) != "25") PerformWrite(699, OperandTypes.MI, 250);
+                    Stabilization(10);
+                    WaitingForRegister(10, 0, 20);
 
-                    PerformWrite(5, OperandTypes.MB, new object[] { 0 });
-                    PerformWrite(59, OperandTypes.MB, new object[] { 0 });
+                    PerformWrite(5, OperandTypes.MB, 0);
+                    PerformWrite(59, OperandTypes.MB, 0);
                     reachTime.Reset();
                     reachTime.Start();
-                    while (PerformRead(699, OperandTypes.MI) != "85") PerformWrite(699, OperandTypes.MI, new object[] { 850 });
-                    r = WaitingForRegister(10, 1, 80);
+                    while (PerformRead(699, OperandTypes.MI) != "85") PerformWrite(699, OperandTypes.MI, 850);
+                    WaitingForRegister(10, 1, 80);
                     reachTime.Stop();
                     Dispatcher.Invoke(() =>
                     {
                         lstStatus.Items.Add("Plunger time: " + reachTime.Elapsed.ToString(@"hh\:mm\:ss"));
                     });
                     scrollToEnd();
-                    PerformWrite(5, OperandTypes.MB, new object[] { 1 });
-                    PerformWrite(59, OperandTypes.MB, new object[] { 1 });
+                    PerformWrite(5, OperandTypes.MB, 1);
+                    PerformWrite(59, OperandTypes.MB, 1);
                 }
 
                 if (isCheckSystem)
                 {
-                    while (PerformRead(699, OperandTypes.MI) != "25") PerformWrite(699, OperandTypes.MI, new object[] { 250 });
-                    r = Stabilization(10);
-                    r = WaitingForRegister(10, 0, 20);
+                    while (PerformRead(699, OperandTypes.MI) != "25") PerformWrite(699, OperandTypes.MI, 250);
+                    Stabilization(10);
+                    WaitingForRegister(10, 0, 20);
 
-                    PerformWrite(700, OperandTypes.MB, new object[] { 0 });
-                    PerformWrite(59, OperandTypes.MB, new object[] { 0 });
+                    PerformWrite(700, OperandTypes.MB, 0);
+                    PerformWrite(59, OperandTypes.MB, 0);
                     reachTime.Reset();
                     reachTime.Start();
-                    while (PerformRead(699, OperandTypes.MI) != "-40") PerformWrite(699, OperandTypes.MI, new object[] { -400 });
-                    r = WaitingForRegister(5, 0, -20);
+                    while (PerformRead(699, OperandTypes.MI) != "-40") PerformWrite(699, OperandTypes.MI, -400);
+                    WaitingForRegister(5, 0, -20);
                     reachTime.Stop();
                     Dispatcher.Invoke(() =>
                     {
                         lstStatus.Items.Add("Cooling time: " + reachTime.Elapsed.ToString(@"hh\:mm\:ss"));
                     });
                     scrollToEnd();
-                    PerformWrite(700, OperandTypes.MB, new object[] { 1 });
-                    PerformWrite(59, OperandTypes.MB, new object[] { 1 });
+                    PerformWrite(700, OperandTypes.MB, 1);
+                    PerformWrite(59, OperandTypes.MB, 1);
 
-                    while (PerformRead(699, OperandTypes.MI) != "25") PerformWrite(699, OperandTypes.MI, new object[] { 250 });
-                    r = Stabilization(10);
-                    r = WaitingForRegister(10, 0, 20);
+                    while (PerformRead(699, OperandTypes.MI) != "25") PerformWrite(699, OperandTypes.MI, 250);
+                    Stabilization(10);
+                    WaitingForRegister(10, 0, 20);
 
-                    PerformWrite(5, OperandTypes.MB, new object[] { 0 });
+                    PerformWrite(5, OperandTypes.MB, 0);
                     reachTime.Reset();
                     reachTime.Start();
-                    while (PerformRead(699, OperandTypes.MI) != "125") PerformWrite(699, OperandTypes.MI, new object[] { 1250 });
+                    while (PerformRead(699, OperandTypes.MI) != "125") PerformWrite(699, OperandTypes.MI, 1250);
 
                     var counterStart = ToDouble(PerformRead(0, OperandTypes.MI));
                     var counterPlus = counterStart + 15;
@@ -167,7 +166,7 @@ namespace ZalneTor.Pages
                         lstStatus.Items.Add("Heating time: " + reachTime.Elapsed.ToString(@"hh\:mm\:ss"));
                     });
                     scrollToEnd();
-                    PerformWrite(5, OperandTypes.MB, new object[] { 1 });
+                    PerformWrite(5, OperandTypes.MB, 1);
                 }
 
                 if (isCheckFull) FullTest(551, 492, 0);
@@ -181,7 +180,7 @@ namespace ZalneTor.Pages
                     FullTest(853, 1138, 1259);
             }
 
-            while (PerformRead(699, OperandTypes.MI) != "25") PerformWrite(699, OperandTypes.MI, new object[] { 250 });
+            while (PerformRead(699, OperandTypes.MI) != "25") PerformWrite(699, OperandTypes.MI, 250);
             Dispatcher.Invoke(() =>
             {
                 CreateXls(MainPage.sExcelPath + sFileName);
@@ -243,7 +242,7 @@ namespace ZalneTor.Pages
         public void FullTest(ushort powerNumber, ushort presssureNumber, ushort hotsideNumber)
         {
 
-            while (PerformRead(699, OperandTypes.MI) != "25") PerformWrite(699, OperandTypes.MI, new object[] { 250 });
+            while (PerformRead(699, OperandTypes.MI) != "25") PerformWrite(699, OperandTypes.MI, 250);
             var maximumFileTime = DateTime.Now.AddMinutes(15);
             while (PerformRead(83, OperandTypes.MB) != "1")
             {
@@ -252,7 +251,7 @@ namespace ZalneTor.Pages
             }
             foreach (DiagStep tempValue in dgvDiagnostic.Items)
             {
-                while (PerformRead(699, OperandTypes.MI) != tempValue.ToTemperature.ToString()) PerformWrite(699, OperandTypes.MI, new object[] { tempValue.ToTemperature * 10 });
+                while (PerformRead(699, OperandTypes.MI) != tempValue.ToTemperature.ToString()) PerformWrite(699, OperandTypes.MI, tempValue.ToTemperature * 10);
                 Dispatcher.Invoke(() =>
                 {
                     lstStatus.Items.Add("SP: " + tempValue.ToTemperature.ToString());
@@ -375,10 +374,10 @@ namespace ZalneTor.Pages
                 {
                     threadDiagnostic.Abort();
                     swCounter.Stop();
-                    PerformWrite(700, OperandTypes.MB, new object[] { 1 });
-                    PerformWrite(59, OperandTypes.MB, new object[] { 1 });
-                    PerformWrite(74, OperandTypes.MB, new object[] { 1 });
-                    PerformWrite(699, OperandTypes.MI, new object[] { 250 });
+                    PerformWrite(700, OperandTypes.MB, 1);
+                    PerformWrite(59, OperandTypes.MB, 1);
+                    PerformWrite(74, OperandTypes.MB, 1);
+                    PerformWrite(699, OperandTypes.MI, 250);
                     CreateXls(mp.txtPath.Text + sFileName);
                     lstStatus.Items.Add("Testing stoped " + DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
                     scrollToEnd();
