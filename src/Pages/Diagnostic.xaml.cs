@@ -243,11 +243,11 @@ namespace ZalneTor.Pages
         {
 
             while (PerformRead(699, OperandTypes.MI) != "25") PerformWrite(699, OperandTypes.MI, 250);
-            var maximumFileTime = DateTime.Now.AddMinutes(15);
+            var maximumCounterTime = DateTime.Now.AddMinutes(15);
             while (PerformRead(83, OperandTypes.MB) != "1")
             {
                 Thread.Sleep(800);
-                if (maximumFileTime < DateTime.Now) break;
+                if (maximumCounterTime < DateTime.Now) break;
             }
             foreach (DiagStep tempValue in dgvDiagnostic.Items)
             {
@@ -443,7 +443,7 @@ namespace ZalneTor.Pages
                     wsLog.Cells["B1"].Value = mp.txtSerialSystem.Text;
                     wsLog.Cells["B2"].Value = mp.txtIP.Text;
 
-                    for (var row = 0; row < logDiagnostic.Columns.Count; row++) wsLog.Cells[1, row + 7].Value = logDiagnostic.Columns[row].Header;
+                    for (var column = 0; column < logDiagnostic.Columns.Count; column++) wsLog.Cells[1, column + 7].Value = logDiagnostic.Columns[column].Header;
                     int rows = 2;
                     foreach (Protocol log in logDiagnostic.Items)
                     {
