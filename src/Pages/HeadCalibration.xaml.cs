@@ -120,7 +120,7 @@ namespace ZalneTor.Pages
                 else
                     PLCcl.PerformWrite(45, OperandTypes.MI, 150);
 
-                while (!isStopped && PLCcl.PerformRead(699, OperandTypes.MI) != spitem.Temp.ToString())
+                while (!isStopped && PLCcl.PerformRead(699, OperandTypes.MI) != spitem.Temp)
                 {
                     PLCcl.PerformWrite(699, OperandTypes.MI, int.Parse(spitem.Temp) * 10);
                 }
@@ -162,7 +162,7 @@ namespace ZalneTor.Pages
                     else
                         spitem.Offset = Convert.ToDouble(spitem.Temp) + Math.Abs(spitem.Actual - spitem.PT100);
 
-                    double dT = Math.Abs(Convert.ToDouble(spitem.Temp) - (double)spitem.Offset);
+                    double dT = Math.Abs(Convert.ToDouble(spitem.Temp) - spitem.Offset);
                     if (dT < 1)
                         AddLstProtocol("SetPoint: " + spitem.Temp + "; Actual t:" + spitem.Actual.ToString() + "; PT100 t:" + spitem.PT100.ToString() + "; Offset t:" + spitem.Offset.ToString() + "; dT=" + dT.ToString() + "; PASS");
                     else
@@ -316,7 +316,7 @@ namespace ZalneTor.Pages
             {
                 try
                 {
-                    double t1 = 0, t2 = 0, t1offset = 0, t2offset = 0, interMIOT = 0, interVal = 0;
+                    double t1 = 0, t2 = 0, t1offset = 0, t2offset = 0, interMIOT = 0;
                     int indexItem = lstSPs.IndexOf(item);
                     if (indexItem > 0 && indexItem < lstSPs.Count - 1) //если между точками
                     {
@@ -330,7 +330,7 @@ namespace ZalneTor.Pages
                     {
                         t1 = item.Actual;
                         t2 = Convert.ToDouble(item.Temp);
-                        interMIOT = Convert.ToDouble(lstSPs[1].Actual);
+                        interMIOT = lstSPs[1].Actual;
                         t1offset = item.PT100;
                         t2offset = lstSPs[1].PT100;
                     }
@@ -338,7 +338,7 @@ namespace ZalneTor.Pages
                     {
                         t1 = item.Actual;
                         t2 = Convert.ToDouble(item.Temp);
-                        interMIOT = Convert.ToDouble(lstSPs[indexItem - 1].Actual);
+                        interMIOT = lstSPs[indexItem - 1].Actual;
                         t1offset = item.PT100;
                         t2offset = lstSPs[indexItem - 1].PT100;
                     }
@@ -513,9 +513,9 @@ namespace ZalneTor.Pages
                             }
 
                             if (ReadBuffer[3] == 0x00)
-                                dtempPT100 = (double)((ReadBuffer[4] * 256 + ReadBuffer[5]) / 100.0);
+                                dtempPT100 = (ReadBuffer[4] * 256 + ReadBuffer[5]) / 100.0;
                             else
-                                dtempPT100 = -(double)((ReadBuffer[4] * 256 + ReadBuffer[5]) / 100.0);
+                                dtempPT100 = -((ReadBuffer[4] * 256 + ReadBuffer[5]) / 100.0);
                         }
                         comport.Close();                            
                     }
@@ -551,8 +551,7 @@ namespace ZalneTor.Pages
                                 serial.Open();
                                 serial.Write(new byte[] { 0x02, 0x41, 0x00, 0x00, 0x00, 0x00, 0x00, 0x03 }, 0, 8);
                                 Thread.Sleep(1000);
-                                int? bytesToSent = serial.BytesToRead;
-                                if (bytesToSent != null && bytesToSent > 0)
+                                if (serial.BytesToRead > 0)
                                 {
                                     sComPort = cmbPT100Com.SelectedItem.ToString();
                                     lblcomIsConnect.Content = "Connected";
