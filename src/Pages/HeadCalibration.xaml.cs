@@ -83,17 +83,17 @@ namespace ZalneTor.Pages
 
         void GetTableValues()
         {
-            ushort[] MBsetPointreg = { 139, 141, 140, 142, 143, 144, 145, 146, 147, 148, 149, 150, 151, 152 };
+            ushort[] MIsetPointreg = { 139, 141, 140, 142, 143, 144, 145, 146, 147, 148, 149, 150, 151, 152 };
             ushort[] MIOTreg = { 165, 162, 161, 160, 159, 158, 157, 156, 155, 154, 153, 132, 133, 163 };
 
             lstSPs.Clear();
-            for (int i = 0; i < MBsetPointreg.Length; i++)
+            for (int i = 0; i < MIsetPointreg.Length; i++)
             {
                 lstSPs.Add(new SetPoint()
                 {
-                    TPlungerReg = MBsetPointreg[i],
+                    TPlungerReg = MIsetPointreg[i],
                     TOffsetReg = MIOTreg[i],
-                    Temp = PLCcl.PerformRead(MBsetPointreg[i], OperandTypes.MI)
+                    Temp = PLCcl.PerformRead(MIsetPointreg[i], OperandTypes.MI)
                 });
             }
             UpdateControls();
