@@ -407,9 +407,9 @@ namespace ZalneTor.Pages
                 }
                 return "Pass";
             }
-            catch
+            catch (Exception ex)
             {
-                return "";
+                return ex.Message;
             }
         }
 
@@ -425,9 +425,9 @@ namespace ZalneTor.Pages
                 }
                 return "Pass";
             }
-            catch
+            catch (Exception ex)
             {
-                return "";
+                return ex.Message;
             }
         }
 
