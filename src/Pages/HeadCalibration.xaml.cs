@@ -152,6 +152,7 @@ namespace ZalneTor.Pages
                         }
                     }
                 }
+                if (isStopped) break;
                 spitem.Actual = dActual;
                 spitem.PT100 = dPT100;
 
