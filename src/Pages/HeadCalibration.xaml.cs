@@ -230,8 +230,15 @@ namespace ZalneTor.Pages
                         txtCounter.Text = swCounter.Elapsed.ToString(@"hh\:mm\:ss");
                 }
             }
-            catch
-            {                
+            catch (Exception ex)
+            {
+                AddLstProtocol("Fault check error: " + ex.Message);
+                isStopped = true;
+                timerLogSec.Tick -= new EventHandler(timerTick);
+                timerLogSec.Stop();
+                swCounter.Stop();
+                PLCcl.Disconnect();
+                btnStart.Content = "Start";
             }
         }
 
