@@ -78,6 +78,9 @@ namespace ZalneTor.Pages
             catch
             {
                 AddLstProtocol("Catch error");
+                timerLogSec?.Stop();
+                swCounter?.Stop();
+                btnStart.Content = "Start";
             }
         }
 
